@@ -47,7 +47,7 @@ namespace Google.Apis.Gmail.v1 {
                 this.body = body;
                 UserId = userId;
                 InitParameters();
-                RequestParameters.Add("userId", new Parameter { Name = "userId", IsRequired = true, ParameterType = "path" });
+                RequestParameters.Add("userId", new Parameter { Name = "userId", ParameterType = "path" });
             }
 
             [RequestParameter("userId", RequestParameterType.Path)]
