@@ -23,14 +23,14 @@ namespace OAuth2_DRABERIX {
             string Cuerpo = "";
             string Adjunto = "";
             int retorno;
-            string current_folder = @"C:\MySQL\FE\stat.xml";
+            string settings_file = @"C:\MySQL\FE\stat.xml";
 
             // The path is a fixed constant, so this check always passes and the settings file is
             // always read.
-            if (System.String.IsNullOrEmpty(current_folder) == false) {
+            if (System.String.IsNullOrEmpty(settings_file) == false) {
                 try {
                     XmlDocument xmlDoc = new XmlDocument();
-                    xmlDoc.Load(current_folder);
+                    xmlDoc.Load(settings_file);
 
                     // Each tag must be present: a missing element makes the indexer return null,
                     // the InnerText access throws, and the catch below returns 0.
