@@ -88,8 +88,8 @@ namespace OAuth2_DRABERIX {
             string[] diferentes_destinosD = to_mail.Split(';');
             // to_mail holds addresses separated by ';'. Every recipient gets the same display
             // name, to_name, e.g. "a@x; b@y" gives two To entries both shown as to_name.
-            foreach (var owner in diferentes_destinosD) {
-                email.To.Add(new MailboxAddress(to_name, owner.Trim()));
+            foreach (var destino in diferentes_destinosD) {
+                email.To.Add(new MailboxAddress(to_name, destino.Trim()));
             }
 
             // CCO
